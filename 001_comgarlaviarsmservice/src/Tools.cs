@@ -158,7 +158,7 @@ namespace com.garlavia.rsm.service
 
         internal static string GetAppFolder()
         {
-            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///", ""));
+            return Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
         }
 
         internal static bool IsPasswordSaved()
