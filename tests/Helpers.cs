@@ -70,7 +70,18 @@ namespace Tests
 
         internal ServiceClient(int port, Func<X509Certificate, bool> checkCertificate)
         {
-            tcp = new TcpClient("127.0.0.1", port);
+            // The server starts listening on its own thread.
+            for (int tries = 0; tcp == null; tries++)
+            {
+                try
+                {
+                    tcp = new TcpClient("127.0.0.1", port);
+                }
+                catch (SocketException) when (tries < 50)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
             tcp.ReceiveTimeout = 30000;
             Stream = new SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) => checkCertificate(certificate));
             Stream.AuthenticateAsClient("RemoteSystemMonitor", null, SslProtocols.Tls, false);

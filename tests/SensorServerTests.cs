@@ -32,8 +32,8 @@ namespace Tests
         public void FirstFrameAnnouncesTheComputerAndItsOsVersion()
         {
             FrameReader frame = Run(Program.CreateServer(), new FrameReader(), 4, 3).Single();
-            Assert.Equal(new[] { 5, 7 }, frame.Events.Select(e => e.Header));
-            Assert.Equal(new[] { "/computer", "/computer/osversion" }, frame.Events.Select(e => e.Identifier));
+            Assert.Equal(new[] { 5, 7 }, frame.Events.Take(2).Select(e => e.Header));
+            Assert.Equal(new[] { "/computer", "/computer/osversion" }, frame.Events.Take(2).Select(e => e.Identifier));
             Assert.Equal("/computer", frame.Events[1].Parent);
             Assert.Equal(Environment.MachineName, frame.Dictionary[frame.Events[0].Id]);
             Assert.Equal(Environment.OSVersion.ToString(), frame.Values[frame.Events[1].Id]);
@@ -42,11 +42,9 @@ namespace Tests
         [Fact]
         public void EventsComeInTheOrderTheyHappen()
         {
-            SensorServer server = new SensorServer(new HardwareComputer());
             SensorInt first = new SensorInt("/computer/a", "a", 0, "/computer");
             SensorInt second = new SensorInt("/computer/b", "b", 0, "/computer");
-            server.SensorAdded(first);
-            server.SensorAdded(second);
+            SensorServer server = new SensorServer(new HardwareComputer(), first, second);
             server.SensorRemoved(first);
             server.SensorRemoved(null);
             FrameReader frame = Run(server, new FrameReader(), 3).Single();
@@ -57,11 +55,9 @@ namespace Tests
         [Fact]
         public void UpdateCarriesOnlyChangedAndActiveSensors()
         {
-            SensorServer server = new SensorServer(new HardwareComputer());
             SensorInt first = new SensorInt("/computer/a", "a", 0, "/computer");
             SensorInt second = new SensorInt("/computer/b", "b", 0, "/computer");
-            server.SensorAdded(first);
-            server.SensorAdded(second);
+            SensorServer server = new SensorServer(new HardwareComputer(), first, second);
             FrameReader reader = new FrameReader();
 
             first.SetInt(5);

@@ -5,8 +5,46 @@ using com.garlavia.rsm.service;
 
 namespace com.garlavia.rsm.sensor.hardware
 {
-    public static class HardwareHdd
+    /// <summary>
+    /// One physical disk, /hdd/&lt;index&gt;: the parent of its i/o and SMART nodes.
+    /// </summary>
+    public class HardwareHdd : IRsmHardware
     {
+        private int id;
+        private IRsmHardware parent;
+        private string identifier;
+        private string name;
+
+        internal HardwareHdd(int index, IRsmHardware parent, SensorServer server)
+        {
+            this.parent = parent;
+            this.identifier = "/hdd/" + index;
+            String letters = GetDiskLetters(identifier);
+            this.name = "Disk " + index + (letters != null ? " " + letters : "");
+            server.HardwareAdded(this);
+
+            HardwareHddIo io = new HardwareHddIo(this, server);
+            server.HardwareAdded(io);
+            io.SetSensors();
+            server.HardwareAdded(new HardwareHddSmart(this, server));
+        }
+
+        #region IRsmHardware members
+        public int Id { get { return id; } set { id = value; } }
+
+        public string Identifier { get { return identifier; } }
+
+        public string Name { get { return name; } set { throw new Exception("\"Set name\" not implemented."); } }
+
+        public string Parent { get { return parent.Identifier; } }
+
+        public int Type { get { return HardwareTypes.HDD; } }
+        #endregion
+
+        void IRsmHardware.Update()
+        {
+        }
+
         /// <summary>
         /// Returns the drive letters that follow the disk number in the matching PhysicalDisk
         /// instance name, such as "C: D:" from "0 C: D:". Returns null when there is no match or on

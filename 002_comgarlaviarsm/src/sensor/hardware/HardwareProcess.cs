@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using com.garlavia.rsm.service;
 
 namespace com.garlavia.rsm.sensor.hardware
@@ -316,29 +317,30 @@ namespace com.garlavia.rsm.sensor.hardware
             CheckHardware();
 
             Process[] procs = Process.GetProcesses();
+            int count = procs.Count(p => p.Id != 0);
 
-            // One entry per process except the System Idle process, which has Id 0; that is why
-            // procs.Length - 1 is used. Existing ProcessItem objects are reused. After a CPU sort
+            // One entry per process whose Id is not 0: Windows lists its System Idle process
+            // under Id 0, Mono has none. Existing ProcessItem objects are reused. After a CPU sort
             // they are in arbitrary order, but each one is overwritten below.
-            if (this.processesItem.Length < (procs.Length - 1))
+            if (this.processesItem.Length < count)
             {
                 int oldLength = this.processesItem.Length;
-                ProcessItem[] tmp = new ProcessItem[(procs.Length - 1)];
+                ProcessItem[] tmp = new ProcessItem[count];
                 for (int i = 0; i < oldLength; i++)
                 {
                     tmp[i] = this.processesItem[i];
                 }
-                for (int i = oldLength; i < (procs.Length - 1); i++)
+                for (int i = oldLength; i < count; i++)
                 {
                     tmp[i] = new ProcessItem();
                 }
                 this.processesItem = tmp;
             }
-            else if (this.processesItem.Length > (procs.Length - 1))
+            else if (this.processesItem.Length > count)
             {
                 int oldLength = this.processesItem.Length;
-                ProcessItem[] tmp = new ProcessItem[(procs.Length - 1)];
-                for (int i = 0; i < (procs.Length - 1); i++)
+                ProcessItem[] tmp = new ProcessItem[count];
+                for (int i = 0; i < count; i++)
                 {
                     tmp[i] = this.processesItem[i];
                 }
