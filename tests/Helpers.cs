@@ -1,5 +1,3 @@
-extern alias svc;
-
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -17,7 +17,7 @@ namespace Tests
     public class TreeTests
     {
         private readonly FrameReader reader = new FrameReader();
-        private List<FrameReader.Item> events = new List<FrameReader.Item>();
+        private readonly List<FrameReader.Item> events = new List<FrameReader.Item>();
 
         private FrameReader Update(SensorServer server, params int[] commands)
         {

@@ -38,9 +38,7 @@ namespace com.garlavia.rsm.service
                 output = new NamedPipeServerStream(outputName, PipeDirection.Out);
 
                 process = Process.Start(new ProcessStartInfo(path, inputName + " " + outputName) { UseShellExecute = false });
-                NamedPipeServerStream inputPipe = input;
-                NamedPipeServerStream outputPipe = output;
-                if (!Task.WaitAll(new Task[] { Task.Run(() => inputPipe.WaitForConnection()), Task.Run(() => outputPipe.WaitForConnection()) }, CONNECT_TIMEOUT))
+                if (!Task.WaitAll(new Task[] { Task.Run(() => input.WaitForConnection()), Task.Run(() => output.WaitForConnection()) }, CONNECT_TIMEOUT))
                 {
                     throw new TimeoutException("The sensor process did not connect its pipes.");
                 }

@@ -43,10 +43,6 @@ namespace com.garlavia.rsm.service
                     udpClient.Receive(ref sender);
                     udpClient.Send(answer, answer.Length, sender);
                 }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
                 catch (Exception e)
                 {
                     Logger.Log(e.Message + "\n" + e.StackTrace);
