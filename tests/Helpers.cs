@@ -66,7 +66,7 @@ namespace Tests
         internal readonly string Uid;
         private readonly string seed;
 
-        internal ServiceClient(int port, Func<X509Certificate, bool> checkCertificate)
+        internal ServiceClient(int port, Func<X509Certificate, bool> checkCertificate, SslProtocols protocols)
         {
             // The server starts listening on its own thread.
             for (int tries = 0; tcp == null; tries++)
@@ -82,7 +82,7 @@ namespace Tests
             }
             tcp.ReceiveTimeout = 30000;
             Stream = new SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) => checkCertificate(certificate));
-            Stream.AuthenticateAsClient("RemoteSystemMonitor", null, SslProtocols.Tls, false);
+            Stream.AuthenticateAsClient("RemoteSystemMonitor", null, protocols, false);
             ApiVersion = ReadInt();
             Uid = ReadString();
             seed = ReadString();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using svc::com.garlavia.rsm.service;
@@ -31,11 +32,11 @@ namespace Tests
             settings.Dispose();
         }
 
-        private ServiceClient Connect()
+        private ServiceClient Connect(SslProtocols protocols = SslProtocols.Tls)
         {
             if (server == null) server = new Server(Client.ExecState.SERVICE);
             return new ServiceClient(port, certificate =>
-                new X509Certificate2(certificate).Thumbprint == PFXTools.LoadCertificate(PFXTools.GetCertificatePath()).Thumbprint);
+                new X509Certificate2(certificate).Thumbprint == PFXTools.LoadCertificate(PFXTools.GetCertificatePath()).Thumbprint, protocols);
         }
 
         [Fact]
@@ -52,6 +53,34 @@ namespace Tests
                 frames.Read(client.ReadFrame());
                 Assert.Contains(frames.Events, e => e.Header == 5 && e.Identifier == "/computer");
                 Assert.Equal(Environment.OSVersion.ToString(), frames.Value("/computer/osversion"));
+            }
+        }
+
+        [Fact]
+        public void RestartedSensorLeavesNoPipeOpen()
+        {
+            using (ServiceClient client = Connect())
+            {
+                Assert.Equal(2, client.Authenticate(PASSWORD));
+                client.Send(4, 3);
+                client.ReadFrame();
+                int open = Directory.GetFiles("/proc/self/fd").Length;
+                for (int i = 0; i < 3; i++)
+                {
+                    // An unknown command ends the sensor: the service starts a new one for the frame.
+                    client.Send(4, 99);
+                    client.ReadFrame();
+                }
+                Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, open + 3);
+            }
+        }
+
+        [Fact]
+        public void ClientThatRefusesTls10StillConnects()
+        {
+            using (ServiceClient client = Connect(SslProtocols.Tls12))
+            {
+                Assert.Equal(2, client.Authenticate(PASSWORD));
             }
         }
 

@@ -68,7 +68,7 @@ namespace com.garlavia.rsm.service
                     throw new Exception("Invalid Certificate");
 
                 clientStream = new SslStream(tcpClient.GetStream(), false);
-                clientStream.AuthenticateAsServer(serverCertificate, false, SslProtocols.Tls, true);
+                clientStream.AuthenticateAsServer(serverCertificate, false, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, true);
 
                 Logger.Log("[{0}] Connection authenticated!", DateTime.Now);
                 byte[] buffer = new byte[4096];
@@ -182,12 +182,28 @@ namespace com.garlavia.rsm.service
                             PutIntInBuffer(sensorBuffer, size, 0);
 
                             int bytesRead = 4;
-                            while (bytesRead < readSize) bytesRead += sensorInput.Read(sensorBuffer, bytesRead, readSize - bytesRead);
+                            while (bytesRead < readSize)
+                            {
+                                int count = sensorInput.Read(sensorBuffer, bytesRead, readSize - bytesRead);
+                                if (count <= 0)
+                                    throw new EndOfStreamException();
+                                bytesRead += count;
+                            }
 
                             retry = 3;
                         }
                         catch (Exception )
                         {
+                            try
+                            {
+                                if (processId != uint.MaxValue)
+                                    Process.GetProcessById((int)processId).Kill();
+                            }
+                            catch (Exception)
+                            {
+                            }
+                            if (sensorInput != null) sensorInput.Close();
+                            if (sensorOutput != null) sensorOutput.Close();
                             processId = uint.MaxValue;
                             retry++;
                         }
@@ -225,6 +241,8 @@ namespace com.garlavia.rsm.service
                 {
                     Logger.Log(ex.StackTrace);
                 }
+                if (sensorInput != null) sensorInput.Close();
+                if (sensorOutput != null) sensorOutput.Close();
 
                 try
                 {

@@ -162,10 +162,12 @@ namespace com.garlavia.rsm.service
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS");
-                //try load the data
-                int port = (int)rk.GetValue("port");
-                return port;
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS"))
+                {
+                    //try load the data
+                    int port = (int)rk.GetValue("port");
+                    return port;
+                }
             }
             catch (Exception)
             {
@@ -180,10 +182,12 @@ namespace com.garlavia.rsm.service
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS");
-                //try load the data
-                int port = (int)rk.GetValue("maxConnections");
-                return port;
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS"))
+                {
+                    //try load the data
+                    int port = (int)rk.GetValue("maxConnections");
+                    return port;
+                }
             }
             catch (Exception)
             {

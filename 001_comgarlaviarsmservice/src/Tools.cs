@@ -113,13 +113,13 @@ namespace com.garlavia.rsm.service
         {
             RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS");
             Object value = rk.GetValue("CanSetController");
+            rk.Close();
             if (value == null)
             {
                 return false;
             }
             else
             {
-                rk.Close();
                 return ((string)value) == "True";
             }
         }
@@ -151,7 +151,7 @@ namespace com.garlavia.rsm.service
                 .Translate(typeof(NTAccount)).Value; // local Administrators group
             pFileSecurity.AddAccessRule(new FileSystemAccessRule(fullAccessRole, FileSystemRights.FullControl, AccessControlType.Allow));
             //add the rights to the file to remove
-            pFileSecurity.AddAccessRule(new FileSystemAccessRule("Authenticated Users", FileSystemRights.Delete, AccessControlType.Allow));
+            pFileSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.Delete, AccessControlType.Allow));
             // Commit the changes
             File.SetAccessControl(filePath, pFileSecurity);
         }
@@ -260,9 +260,11 @@ namespace com.garlavia.rsm.service
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS");       
-                // Only checks that a registry value named pwd exists.
-                return (rk.GetValue("pwd") != null);
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS"))
+                {
+                    // Only checks that a registry value named pwd exists.
+                    return (rk.GetValue("pwd") != null);
+                }
             }
             catch (Exception)
             {
@@ -274,9 +276,11 @@ namespace com.garlavia.rsm.service
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS");
-                // DeleteValue throws when pwd is absent, and that exception is ignored.
-                rk.DeleteValue("pwd");
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\TRIGONE\\RSMS"))
+                {
+                    // DeleteValue throws when pwd is absent, and that exception is ignored.
+                    rk.DeleteValue("pwd");
+                }
             }
             catch (Exception)
             {
