@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -68,6 +69,31 @@ namespace Tests
                 Assert.Equal(new[] { "/process/0", "/process/1", "/process/2" }, events.Where(e => e.Header == 5 && e.Parent == "/process").Select(e => e.Identifier));
                 Assert.All(names, name => Assert.False(string.IsNullOrEmpty(name)));
                 Assert.Equal(names.OrderBy(name => name), names);
+            }
+            finally
+            {
+                HardwareProcess.setProcessNumber(0);
+            }
+        }
+
+        [Fact]
+        public void NameOrderKeepsEachProcessItsOwnCpu()
+        {
+            try
+            {
+                SensorServer server = Program.CreateServer();
+                Dictionary<string, object> values = new Dictionary<string, object>();
+                foreach (int[] commands in new[] { new[] { 13, HardwareProcess.MAX_PROCESSES, 14, 1 }, new int[0] })
+                {
+                    // This process keeps one core busy for a second between the two updates.
+                    for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end;)
+                    {
+                    }
+                    foreach (KeyValuePair<int, object> value in Update(server, commands).Values) values[reader.Sensors[value.Key].Identifier] = value.Value;
+                }
+                string slot = Enumerable.Range(0, HardwareProcess.MAX_PROCESSES).Select(n => "/process/" + n)
+                    .First(s => (string)values[s + "/name"] == Process.GetCurrentProcess().ProcessName);
+                Assert.True((float)values[slot + "/cpu"] > 25);
             }
             finally
             {

@@ -156,8 +156,8 @@ namespace com.garlavia.rsm.sensor.hardware
                 server.SensorAdded(this.chargeStatus);
             }
 
-            // Charging reports 1. Every other known state (High, Low, Critical and their flag
-            // combinations) reports 0.
+            // Charging reports 1, also when combined with the High, Low or Critical flag. Every
+            // other known state reports 0.
             switch (st)
             {
                 case System.Windows.Forms.BatteryChargeStatus.Charging:
@@ -171,7 +171,7 @@ namespace com.garlavia.rsm.sensor.hardware
                     }
                     break;
                 default:
-                    this.chargeStatus.SetInt(0);
+                    this.chargeStatus.SetInt((st & System.Windows.Forms.BatteryChargeStatus.Charging) != 0 ? 1 : 0);
                     break;
             }
 
@@ -204,7 +204,7 @@ namespace com.garlavia.rsm.sensor.hardware
             float batteryLifeRemaining = (status.BatteryLifePercent * 100);
             // BatteryLifePercent is a fraction from 0 to 1, so 0.42 becomes 42. An unknown level
             // gives a value outside 0 to 1.
-            if (this.lifePercent == null && batteryLifeRemaining >= 0)
+            if (this.lifePercent == null && batteryLifeRemaining >= 0 && batteryLifeRemaining <= 100)
             {
                 lifePercent = new SensorFloat(identifier + "/lifepercent", "Remaining Battery", HardwareTypes.BATTERY + 2, identifier);
                 server.SensorAdded(lifePercent);
@@ -212,9 +212,8 @@ namespace com.garlavia.rsm.sensor.hardware
 
             if (lifePercent != null)
             {
-                // At exactly 0 the sensor is created just above and then removed right away, so no
-                // 0% value is ever sent.
-                if (batteryLifeRemaining <= 0)
+                // An unknown level removes the sensor; 0% is a real value and is sent.
+                if (batteryLifeRemaining < 0 || batteryLifeRemaining > 100)
                 {
                     server.SensorRemoved(lifePercent);
                     lifePercent = null;

@@ -133,7 +133,7 @@ namespace com.garlavia.rsm.sensor.hardware
                 newItems.Add(writeSensor);
                 var pc3 = new PerformanceCounter();
                 pc3.CategoryName = "PhysicalDisk";
-                pc3.CounterName = "Disk Transfers/sec";
+                pc3.CounterName = "Disk Bytes/sec";
                 pc3.InstanceName = instanceName;
 
                 totalSensor = new SensorCounterInt(Identifier + "/totalspeed", "Disk Total Speed", 103, Identifier, pc3);
@@ -168,7 +168,8 @@ namespace com.garlavia.rsm.sensor.hardware
             }
             finally
             {
-                thread = null;
+                // A later SetSensors has its own worker, which clears the field itself.
+                if (thread == Thread.CurrentThread) thread = null;
             }
         }
 

@@ -64,14 +64,17 @@ namespace com.garlavia.rsm.sensor.hardware
             {
                 return;
             }
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT PNPDeviceID FROM Win32_DiskDrive WHERE Index=" + diskIndex);
-            foreach (ManagementObject queryObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT PNPDeviceID FROM Win32_DiskDrive WHERE Index=" + diskIndex))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                // Backslashes and quotes are escaped so the id can sit inside the quoted WQL LIKE
-                // pattern used later. The "_0" suffix matches the form of the InstanceName values
-                // in the root\wmi storage classes. Only the first matching drive is used.
-                this.diskId = ((string)queryObj.GetPropertyValue("PNPDeviceID")).Replace("\\", "\\\\").Replace("\"", "\\\"") + "_0";
-                break;
+                foreach (ManagementObject queryObj in results)
+                {
+                    // Backslashes and quotes are escaped so the id can sit inside the quoted WQL
+                    // LIKE pattern used later. The "_0" suffix matches the form of the InstanceName
+                    // values in the root\wmi storage classes. Only the first matching drive is used.
+                    this.diskId = ((string)queryObj.GetPropertyValue("PNPDeviceID")).Replace("\\", "\\\\").Replace("\"", "\\\"") + "_0";
+                    break;
+                }
             }
         }
 
@@ -88,16 +91,20 @@ namespace com.garlavia.rsm.sensor.hardware
         #endregion
 
         /// <summary>
-        /// Removes every attribute item and its sensors from the server; the status sensor is not
-        /// removed here.
+        /// Removes every attribute item and its sensors, and the status sensor, from the server.
         /// </summary>
         internal void RemoveSensors()
         {
-            foreach (var x in items)
+            // The refresh thread adds to items under the same lock.
+            lock (items)
             {
-                x.Value.RemoveSensors();
-                server.HardwareRemoved(x.Value);
+                foreach (var x in items)
+                {
+                    x.Value.RemoveSensors();
+                    server.HardwareRemoved(x.Value);
+                }
             }
+            server.SensorRemoved(smartStatus);
         }
 
         /// <summary>
@@ -151,7 +158,7 @@ namespace com.garlavia.rsm.sensor.hardware
                                 // Sensors are registered later by Update through newItems; this
                                 // thread only creates the item.
                                 newItems.Add(smartId, hhsi);
-                                items.Add(smartId, hhsi);
+                                lock (items) items.Add(smartId, hhsi);
                             }
                             // A null property value throws here, which ends the whole
                             // ATAPISmartData block, so later properties are skipped.
@@ -225,7 +232,7 @@ namespace com.garlavia.rsm.sensor.hardware
                                 {
                                     hhsi = new HardwareHddSmartItem(this, server, smartId);
                                     newItems.Add(smartId, hhsi);
-                                    items.Add(smartId, hhsi);
+                                    lock (items) items.Add(smartId, hhsi);
                                 }
                                 hhsi.value.SetInt(value);
                                 hhsi.worst.SetInt(worst);

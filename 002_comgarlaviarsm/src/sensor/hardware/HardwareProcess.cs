@@ -107,6 +107,7 @@ namespace com.garlavia.rsm.sensor.hardware
                 server.SensorRemoved(sensorCpu);
                 server.SensorRemoved(sensorRam);
                 server.SensorRemoved(sensorName);
+                cpuCounter.Dispose();
             }
 
             void IRsmHardware.Update()
@@ -114,8 +115,7 @@ namespace com.garlavia.rsm.sensor.hardware
             }
 
             /// <summary>
-            /// Used for the name and memory orderings. No CPU share is computed on this path, so
-            /// the cpu sensor keeps its last value.
+            /// No CPU share is computed on this path, so the cpu sensor keeps its last value.
             /// </summary>
             internal void Update(Process p)
             {
@@ -426,7 +426,7 @@ namespace com.garlavia.rsm.sensor.hardware
             pos = 0;
 
             // This fill runs for every ordering. For name and memory orderings it is overwritten
-            // by the second fill, except for the cpu value, which that path does not set.
+            // by the second fill, which takes each process's own item with its cpu value.
             foreach (HardwareProcessItem pi in processes)
             {
                 ProcessItem p = null;
@@ -488,7 +488,7 @@ namespace com.garlavia.rsm.sensor.hardware
                         }
                     }
 
-                    pi.Update(p);
+                    pi.Update(Array.Find(this.processesItem, item => item.proc == p));
 
                     pos++;
                 }
